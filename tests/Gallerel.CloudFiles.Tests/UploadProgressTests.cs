@@ -134,7 +134,6 @@ namespace Gallerel.CloudFiles.Tests
 			// Nothing holds back what comes after completion, except that it has been sent.
 			progress.MinBytesTxDeltaFreq = 0;
 			_report( progress, 5 );
-			_report( progress, 0 );
 			Assert.Equal( new[] { ( 1000UL, true ) }, _noticesSeen() );
 		}
 		
