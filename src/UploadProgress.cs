@@ -76,8 +76,8 @@ namespace Gallerel.CloudFiles
 			if( _callback != null )
 			{
 				// The pending flag is cleared only in the finally block. Because of this, a
-				// throwing callback still lets later notifications through, and the exception is
-				// rethrown on the pool thread.
+				// throwing callback still lets later notifications through. The exception is not
+				// rethrown: unhandled on the pool thread, it would end the process.
 				System.Threading.ThreadPool.QueueUserWorkItem( ( f => {
 					_onCallbackStarted();
 					bool callbackCausedException = false;
@@ -85,7 +85,6 @@ namespace Gallerel.CloudFiles
 						_callback( Connection, this );
 					} catch( Exception ) {
 						callbackCausedException = true;
-						throw;
 					} finally {
 						_onCallbackCompleted(callbackCausedException);
 					}
@@ -285,12 +284,16 @@ namespace Gallerel.CloudFiles
 			{
 				// Completion was reached while this callback was running. It is reported here,
 				// synchronously and under the lock, unless the previous invocation threw. Either
-				// way it is marked as sent so it is never repeated.
+				// way it is marked as sent so it is never repeated. An exception from it is not let
+				// out of this pool thread, which it would end.
 				if( IsComplete && !_completionNotificationSent )
 				{
 					if( !callbackCausedException )
 					{
-						_callback( Connection, this );
+						try {
+							_callback( Connection, this );
+						} catch( Exception ) {
+						}
 					}
 					_completionNotificationSent = true;
 					_callbackPending = false;

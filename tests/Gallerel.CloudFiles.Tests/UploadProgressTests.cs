@@ -94,6 +94,18 @@ namespace Gallerel.CloudFiles.Tests
 		}
 		
 		[Fact]
+		public void Notice_ThrowingHandler_LetsLaterNoticesThrough()
+		{
+			var progress = new UploadProgress( 1000, _connection, ( sender, e ) => {
+				_record( sender, e );
+				throw new InvalidOperationException();
+			}, null );
+			_report( progress, 10 );
+			_report( progress, 990 );
+			Assert.Equal( new[] { ( 10UL, false ), ( 1000UL, true ) }, _noticesSeen() );
+		}
+		
+		[Fact]
 		public void MinBytesTxDeltaFreq_HoldsNoticesUntilThatManyBytesHaveCome()
 		{
 			var progress = new UploadProgress( 1000, _connection, _record, null );
@@ -144,6 +156,9 @@ namespace Gallerel.CloudFiles.Tests
 			var gate = new ManualResetEventSlim();
 			var progress = new UploadProgress( 1000, _connection, ( sender, e ) => {
 				_record( sender, e );
+				// The completion, given right after the running notice, throws, and that too is let go.
+				if( e.IsComplete )
+					throw new InvalidOperationException();
 				entered.Set();
 				gate.Wait();
 			}, null );
