@@ -51,7 +51,6 @@ namespace Gallerel.CloudFiles
 			
 			lock( _syncLock )
 			{
-				newlyComplete = false;
 				// The checked sum throws OverflowException rather than wrapping past
 				// ulong.MaxValue. Reaching or passing UploadSize clamps the count, so
 				// BytesTransferred never exceeds UploadSize.
